@@ -90,6 +90,25 @@ namespace VideoOS.RemoteViewer.AudioPlayerActiveXDotNet
     [ComVisible(false)]
     public delegate void IAudioPlayerActiveXEvents_OnConnectionLostEventHandler();
 
+    /// <summary>
+    /// The coclass interface, so a caller can write new AudioPlayerActiveXImpl().
+    /// </summary>
+    [ComImport, Guid("C1037173-964F-49C9-9F35-CC8A4EA4576F"), CoClass(typeof(AudioPlayerActiveXImplClass))]
+    public interface AudioPlayerActiveXImpl : IAudioPlayerActiveXImpl, IAudioPlayerActiveXEvents_Event
+    {
+    }
+
+    /// <summary>
+    /// The .NET face of the control's events; the runtime creates the provider named here to
+    /// connect them to the control's connection point.
+    /// </summary>
+    [ComVisible(false), ComEventInterface(typeof(IAudioPlayerActiveXEvents), typeof(IAudioPlayerActiveXEvents_EventProvider))]
+    public interface IAudioPlayerActiveXEvents_Event
+    {
+        event IAudioPlayerActiveXEvents_OnConnectionAttemptCompletedEventHandler OnConnectionAttemptCompleted;
+        event IAudioPlayerActiveXEvents_OnConnectionLostEventHandler OnConnectionLost;
+    }
+
     [Guid("31B3AFB3-462A-4135-80C4-151649CCD0D5"), ClassInterface(ClassInterfaceType.None), ComSourceInterfaces("VideoOS.RemoteViewer.AudioPlayerActiveXDotNet.IAudioPlayerActiveXEvents\0\0"), TypeLibType(TypeLibTypeFlags.FCanCreate)]
     [ComImport]
     public partial class AudioPlayerActiveXImplClass : IAudioPlayerActiveXImpl, AudioPlayerActiveXImpl, IAudioPlayerActiveXEvents_Event
@@ -142,6 +161,8 @@ namespace VideoOS.RemoteViewer.AudioPlayerActiveXDotNet
         public virtual extern bool SetPreferredAudioRender([In] short nRenderType, [In] long llRenderParam);
         [DispId(9), MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
         public virtual extern bool Disconnect();
+        public virtual extern event IAudioPlayerActiveXEvents_OnConnectionAttemptCompletedEventHandler OnConnectionAttemptCompleted;
+        public virtual extern event IAudioPlayerActiveXEvents_OnConnectionLostEventHandler OnConnectionLost;
     }
 
     /// <summary>

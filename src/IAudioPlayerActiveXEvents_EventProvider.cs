@@ -171,6 +171,44 @@ namespace VideoOS.RemoteViewer.AudioPlayerActiveXDotNet
          }
       }
       
+      event IAudioPlayerActiveXEvents_OnConnectionAttemptCompletedEventHandler IAudioPlayerActiveXEvents_Event.OnConnectionAttemptCompleted
+      {
+         add { add_OnConnectionAttemptCompleted(value); }
+         remove { remove_OnConnectionAttemptCompleted(value); }
+      }
+
+      event IAudioPlayerActiveXEvents_OnConnectionLostEventHandler IAudioPlayerActiveXEvents_Event.OnConnectionLost
+      {
+         add { add_OnConnectionLost(value); }
+         remove { remove_OnConnectionLost(value); }
+      }
+
+      /// <summary>
+      /// Clean-up for Dispose: unadvises every sink helper still in the list and releases the
+      /// connection point, so the next add runs Init again.
+      /// </summary>
+      public void Finalize()
+      {
+         bool     lockTaken = false;
+         try 
+         { 
+            Monitor.Enter(this, ref lockTaken); 
+            if (null != m_ConnectionPoint)
+            {
+               foreach (IAudioPlayerActiveXEvents_SinkHelper mySinkHelper in m_aEventSinkHelpers)
+                  m_ConnectionPoint.Unadvise(mySinkHelper.m_dwCookie);
+               Marshal.ReleaseComObject(m_ConnectionPoint);
+               m_ConnectionPoint = null;
+               m_aEventSinkHelpers = null;
+            }
+         }
+         finally 
+         {
+            if (lockTaken)
+               Monitor.Exit(this);
+         }
+      }
+      
       public IAudioPlayerActiveXEvents_EventProvider(Object rbObjectWithEvents)
       {
          // The weak reference does not keep the control alive. If it has been collected, Target is
