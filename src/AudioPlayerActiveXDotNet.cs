@@ -186,7 +186,7 @@ namespace VideoOS.RemoteViewer.AudioPlayerActiveXDotNet
             this.m_OnConnectionLostDelegate = null;
         }
 
-        public void OnConnectionAttemptCompleted(bool a)
+        public void OnConnectionAttemptCompleted(bool bConnectionSuccessful)
         {
             // Copy the delegate to a local first so that a handler removed on another thread
             // between the null check and the call cannot cause a NullReferenceException.
@@ -194,7 +194,7 @@ namespace VideoOS.RemoteViewer.AudioPlayerActiveXDotNet
             // With no subscriber the native event is dropped without error.
             if (handler != null)
             {
-                handler(a);
+                handler(bConnectionSuccessful);
             }
         }
 
