@@ -20,7 +20,7 @@ namespace VideoOS.RemoteViewer.AudioPlayerActiveXDotNet
       private void Init()
       {
          IConnectionPoint pConnectionPoint = null;   
-         Guid guid = new Guid(0xE7DDC1E3, 0xB65E, 0x4534, 0x87, 0x99, 0xBE, 0xA6, 0x3D, 0x8C, 0x8F, 0x5F);
+         Guid guid = typeof(IAudioPlayerActiveXEvents).GUID;
          // notice this can throw if the source does not support this event interface or connection points in general, the caller is responsible for handling the exception
          IConnectionPointContainer pCPC = (IConnectionPointContainer)m_wkConnectionPointContainer.Target;
          pCPC.FindConnectionPoint(ref guid, out pConnectionPoint);
