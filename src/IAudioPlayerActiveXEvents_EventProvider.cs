@@ -19,12 +19,10 @@ namespace VideoOS.RemoteViewer.AudioPlayerActiveXDotNet
    
       private void Init()
       {
-         IConnectionPoint pConnectionPoint = null;   
          Guid guid = typeof(IAudioPlayerActiveXEvents).GUID;
          // notice this can throw if the source does not support this event interface or connection points in general, the caller is responsible for handling the exception
          IConnectionPointContainer pCPC = (IConnectionPointContainer)m_wkConnectionPointContainer.Target;
-         pCPC.FindConnectionPoint(ref guid, out pConnectionPoint);
-         m_ConnectionPoint = pConnectionPoint;
+         pCPC.FindConnectionPoint(ref guid, out m_ConnectionPoint);
    
          m_aEventSinkHelpers = new ArrayList();
       }
@@ -34,7 +32,6 @@ namespace VideoOS.RemoteViewer.AudioPlayerActiveXDotNet
          IAudioPlayerActiveXEvents_OnConnectionAttemptCompletedEventHandler    value)
       {
          IAudioPlayerActiveXEvents_SinkHelper   pSinkHelper;
-         int         nAdviseCookie = 0;
          bool        lockTaken = false;
          try 
          { 
@@ -47,8 +44,7 @@ namespace VideoOS.RemoteViewer.AudioPlayerActiveXDotNet
             pSinkHelper = new IAudioPlayerActiveXEvents_SinkHelper();
             // If Advise throws, the helper is never added to the list, so a later remove finds
             // nothing to unadvise.
-            m_ConnectionPoint.Advise(pSinkHelper, out nAdviseCookie);
-            pSinkHelper.m_dwCookie = nAdviseCookie;
+            m_ConnectionPoint.Advise(pSinkHelper, out pSinkHelper.m_dwCookie);
             pSinkHelper.m_OnConnectionAttemptCompletedDelegate = value; 
             m_aEventSinkHelpers.Add(pSinkHelper);
          }
@@ -110,7 +106,6 @@ namespace VideoOS.RemoteViewer.AudioPlayerActiveXDotNet
          IAudioPlayerActiveXEvents_OnConnectionLostEventHandler    value)
       {
          IAudioPlayerActiveXEvents_SinkHelper   pSinkHelper;
-         int         nAdviseCookie = 0;
          bool        lockTaken = false;
          try 
          { 
@@ -118,8 +113,7 @@ namespace VideoOS.RemoteViewer.AudioPlayerActiveXDotNet
             if (m_ConnectionPoint == null)
                Init();
             pSinkHelper = new IAudioPlayerActiveXEvents_SinkHelper();
-            m_ConnectionPoint.Advise(pSinkHelper, out nAdviseCookie);
-            pSinkHelper.m_dwCookie = nAdviseCookie;
+            m_ConnectionPoint.Advise(pSinkHelper, out pSinkHelper.m_dwCookie);
             pSinkHelper.m_OnConnectionLostDelegate = value; 
             m_aEventSinkHelpers.Add(pSinkHelper);
          }
