@@ -57,26 +57,22 @@ namespace VideoOS.RemoteViewer.AudioPlayerActiveXDotNet
         bool LiveStop();
         [DispId(15)]
         void SetMuting([In] bool bMutingOn);
-        /// <summary>
-        /// Hex and decimal ids mix here, but the sequence is 1 to 22 without gaps (0x10 is 16, 20
-        /// sits between 0x13 and 0x15).
-        /// </summary>
-        [DispId(0x10)]
+        [DispId(16)]
         bool SetVolume([In] double dVol);
-        [DispId(0x11)]
+        [DispId(17)]
         void SetAutoReconnectStatus([In] bool bAutoReconnectOn);
-        [DispId(0x12)]
+        [DispId(18)]
         void SetOnConnectionAttemptCompletedEventStatus([In] bool bEnableEvent);
-        [DispId(0x13)]
+        [DispId(19)]
         void SetOnConnectionLostEventStatus([In] bool bEnableEvent);
         [DispId(20)]
         bool IsConnected();
-        [DispId(0x15)]
+        [DispId(21)]
         void SetXmlEncoding([In, MarshalAs(UnmanagedType.BStr)] string bstrXmlEncoding);
         /// <summary>
         /// Wait time is in milliseconds and passed as a 64-bit value.
         /// </summary>
-        [DispId(0x16)]
+        [DispId(22)]
         void SetAutoReconnectWaitTime([In] long llWaitTimeMS);
     }
 
@@ -141,19 +137,19 @@ namespace VideoOS.RemoteViewer.AudioPlayerActiveXDotNet
         public virtual extern bool LiveStop();
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime), DispId(15)]
         public virtual extern void SetMuting([In] bool bMutingOn);
-        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime), DispId(0x10)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime), DispId(16)]
         public virtual extern bool SetVolume([In] double dVol);
-        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime), DispId(0x11)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime), DispId(17)]
         public virtual extern void SetAutoReconnectStatus([In] bool bAutoReconnectOn);
-        [DispId(0x12), MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
+        [DispId(18), MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
         public virtual extern void SetOnConnectionAttemptCompletedEventStatus([In] bool bEnableEvent);
-        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime), DispId(0x13)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime), DispId(19)]
         public virtual extern void SetOnConnectionLostEventStatus([In] bool bEnableEvent);
         [DispId(20), MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
         public virtual extern bool IsConnected();
-        [DispId(0x15), MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
+        [DispId(21), MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
         public virtual extern void SetXmlEncoding([In, MarshalAs(UnmanagedType.BStr)] string bstrXmlEncoding);
-        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime), DispId(0x16)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime), DispId(22)]
         public virtual extern void SetAutoReconnectWaitTime([In] long llWaitTimeMS);
         [DispId(2), MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
         public virtual extern void Reset();
